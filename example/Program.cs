@@ -99,11 +99,12 @@ internal static class Program
         return 0;
     }
 
-    // Turns the local player toward the nearest living enemy: the hit capsule of a dying one is off.
+    // Turns the local player, while it lives, toward the nearest living enemy: the hit capsule of a dying
+    // one is off.
     private static bool AimAtNearestEnemy()
     {
         PlayerController controller = PlayerController.instance;
-        if (!controller || !controller.playerAvatarScript)
+        if (!controller || !controller.playerAvatarScript || controller.playerAvatarScript.playerHealth.health <= 0)
         {
             return false;
         }

@@ -67,15 +67,19 @@ public class ItemBattery : MonoBehaviour
 public class ItemAttributes : MonoBehaviour
 {
     public string itemName;
+    private static int _spawnCount;
     private string instanceName;
     private bool hasIcon;
 
-    // Each spawned copy is told apart by its view id, and has its inventory icon from then on.
+    // Each spawned copy is told apart by its number from the moment it exists.
+    private void Awake()
+    {
+        instanceName = itemName + "/" + ++_spawnCount;
+    }
+
+    // The inventory icon is drawn from the first frame on.
     private void Start()
     {
-        PhotonView view = GetComponent<PhotonView>();
-        int id = view != null && view.ViewID != 0 ? view.ViewID : GetInstanceID();
-        instanceName = itemName + "/" + id;
         hasIcon = true;
         if (ItemManager.instance)
         {
