@@ -506,6 +506,8 @@ namespace Alranix.REPO.SuperHotArena
                 transform.position += hitDirection.normalized * 0.35f;
             }
 
+            // A prefab enemy may die before any procedural one has built the dead material.
+            EnsureMaterials();
             if (_renderers != null)
             {
                 for (int i = 0; i < _renderers.Length; i++)
@@ -1057,8 +1059,9 @@ namespace Alranix.REPO.SuperHotArena
 
         private static void EnsureMaterials()
         {
-            // The materials are built once and shared by every procedural enemy. Only the body
-            // material is checked as the marker for the whole set.
+            // The materials are built once and shared by every procedural enemy, and the dead
+            // material by every dying one. Only the body material is checked as the marker for
+            // the whole set.
             if (_bodyMaterial != null)
             {
                 return;

@@ -66,8 +66,11 @@ namespace SuperHotArena.Tests
         [Fact]
         public void Wave_Floor4BringsBossAndTeleportersOnTheNavmeshWearingThePrefab()
         {
+            // The placeholder prefabs hold no renderer, unlike the real art, so the test gives them one.
+            MeshRenderer[] added = new[] { 0, 3 }.Select(id => ArenaAssets.GetEnemyPrefab(id).AddComponent<MeshRenderer>()).ToArray();
             int mark = Game.Log.Length;
             Game.Start(4);
+            System.Array.ForEach(added, Object.DestroyImmediate);
             ArenaEnemy[] enemies = Game.Enemies;
             Assert.Equal((1, 3, 7), Count(enemies));
             Assert.Contains("level 4 spawned 11 enemies (boss 1 / teleporter 3 / standard 7)", Game.Log.Substring(mark));
@@ -76,6 +79,8 @@ namespace SuperHotArena.Tests
             Assert.All(enemies, e => Assert.Equal(Vector3.one * (e.Kind == EnemyKind.Boss ? 3f : 1f), e.transform.localScale));
             AssertHealth(enemies.First(e => e.Kind == EnemyKind.Boss), 40);
             AssertHealth(enemies.First(e => e.Kind == EnemyKind.Teleporter), 4);
+            // A prefab enemy that dies before any procedural one was built still darkens.
+            Assert.All(enemies.Where(e => e.Dead), e => Assert.NotNull(Assert.Single(e.GetComponentsInChildren<Renderer>(true)).sharedMaterial));
         }
 
         [Theory]
