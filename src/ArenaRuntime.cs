@@ -1016,8 +1016,8 @@ namespace Alranix.REPO.SuperHotArena
 
             var moduleObject = new GameObject("Alranix Arena Module");
             moduleObject.transform.SetParent(root.transform, false);
-            PhotonView module_view = moduleObject.AddComponent<PhotonView>();
-            module_view.ObservedComponents = new List<Component>();
+            PhotonView moduleView = moduleObject.AddComponent<PhotonView>();
+            moduleView.ObservedComponents = new List<Component>();
             Module module = moduleObject.AddComponent<Module>();
             // The arena consists of a single start-room module with grid position 0, 0.
             ArenaAccess.ConfigureStartRoomModule(module, 0, 0);
@@ -1122,11 +1122,11 @@ namespace Alranix.REPO.SuperHotArena
                 new Vector3(0f, 0f, 0f),
             };
 
-            foreach (Vector3 base_position in pillarPositions)
+            foreach (Vector3 basePosition in pillarPositions)
             {
-                CreateBox(parent, "Pillar", base_position + new Vector3(0f, 1.9f, 0f),
+                CreateBox(parent, "Pillar", basePosition + new Vector3(0f, 1.9f, 0f),
                     new Vector3(1.6f, 3.8f, 1.6f), ArenaMaterials.PillarMaterial);
-                CreateDecoration(parent, "Pillar Cap", base_position + new Vector3(0f, 3.85f, 0f),
+                CreateDecoration(parent, "Pillar Cap", basePosition + new Vector3(0f, 3.85f, 0f),
                     new Vector3(1.68f, 0.06f, 1.68f), ArenaMaterials.TrimMaterial);
             }
 
@@ -1273,9 +1273,9 @@ namespace Alranix.REPO.SuperHotArena
             };
             pointObject.transform.SetParent(parent, false);
             pointObject.transform.localPosition = localPosition;
-            SphereCollider point_collider = pointObject.AddComponent<SphereCollider>();
-            point_collider.isTrigger = true;
-            point_collider.radius = 0.35f;
+            SphereCollider pointCollider = pointObject.AddComponent<SphereCollider>();
+            pointCollider.isTrigger = true;
+            pointCollider.radius = 0.35f;
             LevelPoint levelPoint = pointObject.AddComponent<LevelPoint>();
             levelPoint.ConnectedPoints = new List<LevelPoint>();
             levelPoint.Room = roomVolume;
