@@ -287,8 +287,7 @@ namespace Alranix.REPO.SuperHotArena
                 return null;
             }
 
-            object value = field.GetValue(instance);
-            return value as T;
+            return field.GetValue(instance) as T;
         }
 
         /// <summary>

@@ -66,7 +66,7 @@ namespace Alranix.REPO.SuperHotArena
             // The cast covers exactly this frame's travel so the bullet cannot skip over thin
             // colliders. At speed 24 and 60 fps, that is 0.4 units.
             float distance = _speed * Time.deltaTime;
-            int layerMask = (int)SemiFunc.LayerMaskGetVisionObstruct() | LayerMask.GetMask("Player");
+            int layerMask = SemiFunc.LayerMaskGetVisionObstruct() | LayerMask.GetMask("Player");
             RaycastHit hit;
             if (Physics.SphereCast(transform.position, 0.08f, _direction, out hit, distance, layerMask, QueryTriggerInteraction.Ignore))
             {

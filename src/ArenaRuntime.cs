@@ -186,7 +186,7 @@ namespace Alranix.REPO.SuperHotArena
         {
             LoadingUI loading = LoadingUI.instance;
             // With no loading UI present, loading counts as finished.
-            if ((bool)(Object)loading == false)
+            if ((bool)loading == false)
             {
                 return true;
             }
@@ -201,12 +201,12 @@ namespace Alranix.REPO.SuperHotArena
 
         public void HandlePlayerShot(ItemGun gun)
         {
-            if (!_active || (bool)(Object)gun == false)
+            if (!_active || (bool)gun == false)
             {
                 return;
             }
 
-            Transform muzzle = (bool)(Object)gun.gunMuzzle ? gun.gunMuzzle : gun.transform;
+            Transform muzzle = (bool)gun.gunMuzzle ? gun.gunMuzzle : gun.transform;
             Vector3 origin = muzzle.position;
             Vector3 direction = muzzle.forward;
             // A near-zero muzzle direction falls back to world forward.
@@ -218,7 +218,7 @@ namespace Alranix.REPO.SuperHotArena
             direction = direction.normalized;
             // Range is at least 10 units, whatever the gun reports.
             float range = Mathf.Max(10f, gun.gunRange);
-            int worldMask = (int)SemiFunc.LayerMaskGetVisionObstruct();
+            int worldMask = SemiFunc.LayerMaskGetVisionObstruct();
             float worldDistance = range;
             // The world ray runs first and its hit distance caps the enemy ray, so an enemy behind
             // a wall or cover cannot be hit.
@@ -894,7 +894,7 @@ namespace Alranix.REPO.SuperHotArena
             int healthPerLevel = Mathf.Max(0, (level - 1) / 2);
             int standardHealth = Mathf.Max(1, settings.EnemyHealth.Value) + healthPerLevel;
             int teleporterHealth = Mathf.Max(1, settings.EnemyHealth.Value) + healthPerLevel;
-            int bossHealth = ((Mathf.Max(1, settings.EnemyHealth.Value)) + healthPerLevel) * 10;
+            int bossHealth = (Mathf.Max(1, settings.EnemyHealth.Value) + healthPerLevel) * 10;
 
             // Bosses go first and standard enemies last, so if the attempt cap runs out, the
             // enemies that are dropped are standard ones.
