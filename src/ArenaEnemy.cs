@@ -435,12 +435,12 @@ namespace Alranix.REPO.SuperHotArena
             // within 4 units can move the final point closer or farther.
             Vector2 ring = UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(5.5f, 10f);
             Vector3 candidate = target.transform.position + new Vector3(ring.x, 0f, ring.y);
-            if (!NavMesh.SamplePosition(candidate, out NavMeshHit trailHit, 4f, NavMesh.AllAreas))
+            if (!NavMesh.SamplePosition(candidate, out NavMeshHit blinkHit, 4f, NavMesh.AllAreas))
             {
                 return;
             }
-            _agent.Warp(trailHit.position);
-            ArenaAssets.Play("crystal_hit", trailHit.position, 0.55f);
+            _agent.Warp(blinkHit.position);
+            ArenaAssets.Play("crystal_hit", blinkHit.position, 0.55f);
         }
 
         public void Hurt(int damage, Vector3 direction)
@@ -617,12 +617,12 @@ namespace Alranix.REPO.SuperHotArena
                 _strafeSign = UnityEngine.Random.value < 0.5f ? -1f : 1f;
             }
 
-            Vector3 away = (target.transform.position - transform.position).WithY(0f);
-            if (away.sqrMagnitude < 0.001f)
+            Vector3 toTarget = (target.transform.position - transform.position).WithY(0f);
+            if (toTarget.sqrMagnitude < 0.001f)
             {
                 return;
             }
-            Vector3 tangent = Vector3.Cross(Vector3.up, away.normalized);
+            Vector3 tangent = Vector3.Cross(Vector3.up, toTarget.normalized);
             Vector3 candidate = transform.position + tangent * _strafeSign * 2.5f;
 
             if (!NavMesh.SamplePosition(candidate, out NavMeshHit nav, 1.5f, NavMesh.AllAreas))

@@ -1159,10 +1159,10 @@ namespace Alranix.REPO.SuperHotArena
         {
             // 18 - 0.8 - 0.05 puts the sign at z = 17.15, in front of the north wall.
             float z = ArenaDepth * 0.5f - WallThickness - 0.05f;
-            float heightHint = 6.4f;
-            CreateDecoration(parent, "Alranix Sign", new Vector3(0f, heightHint, z),
+            float signHeight = 6.4f;
+            CreateDecoration(parent, "Alranix Sign", new Vector3(0f, signHeight, z),
                 new Vector3(7.2f, 1.4f, 0.05f), ArenaMaterials.SignageMaterial);
-            CreateDecoration(parent, "Alranix Sign Glow", new Vector3(0f, heightHint, z - 0.04f),
+            CreateDecoration(parent, "Alranix Sign Glow", new Vector3(0f, signHeight, z - 0.04f),
                 new Vector3(6.98f, 1.32f, 0.03f), ArenaMaterials.SignageGlowMaterial);
         }
 
